@@ -13,27 +13,115 @@ namespace AbridorNavegadores {
         // Portuguese. Spanish (0) is the key itself.
         private static readonly Dictionary<string, string[]> Translations =
             new Dictionary<string, string[]> {
-                { "Abridor de navegadores", new[] { "Browser Opener", "Ouvreur de navigateurs", "Browser-Öffner", "Abridor de navegadores" } },
+                {
+                    "Abridor de navegadores",
+                    new[] {
+                        "Browser Opener",
+                        "Ouvreur de navigateurs",
+                        "Browser-Öffner",
+                        "Abridor de navegadores"
+                    }
+                },
                 { "Navegadores", new[] { "Browsers", "Navigateurs", "Browser", "Navegadores" } },
                 { "URL de Edge", new[] { "Edge URL", "URL d'Edge", "Edge-URL", "URL do Edge" } },
                 { "Abrir Edge", new[] { "Open Edge", "Ouvrir Edge", "Edge öffnen", "Abrir Edge" } },
-                { "URL de Chrome", new[] { "Chrome URL", "URL de Chrome", "Chrome-URL", "URL do Chrome" } },
-                { "Abrir Chrome", new[] { "Open Chrome", "Ouvrir Chrome", "Chrome öffnen", "Abrir Chrome" } },
-                { "Programación", new[] { "Schedule", "Planification", "Zeitplan", "Agendamento" } },
+                {
+                    "URL de Chrome",
+                    new[] {
+                        "Chrome URL",
+                        "URL de Chrome",
+                        "Chrome-URL",
+                        "URL do Chrome"
+                    }
+                },
+                {
+                    "Abrir Chrome",
+                    new[] {
+                        "Open Chrome",
+                        "Ouvrir Chrome",
+                        "Chrome öffnen",
+                        "Abrir Chrome"
+                    }
+                },
+                {
+                    "Programación",
+                    new[] {
+                        "Schedule",
+                        "Planification",
+                        "Zeitplan",
+                        "Agendamento"
+                    }
+                },
                 { "Inicio", new[] { "Start time", "Heure de début", "Beginn", "Início" } },
                 { "Fin", new[] { "End time", "Heure de fin", "Ende", "Fim" } },
-                { "Intervalo del informe (minutos)", new[] { "Report interval (minutes)", "Intervalle du rapport (minutes)", "Berichtsintervall (Minuten)", "Intervalo do relatório (minutos)" } },
-                { "Destinatario", new[] { "Recipient", "Destinataire", "Empfänger", "Destinatário" } },
+                {
+                    "Intervalo del informe (minutos)",
+                    new[] {
+                        "Report interval (minutes)",
+                        "Intervalle du rapport (minutes)",
+                        "Berichtsintervall (Minuten)",
+                        "Intervalo do relatório (minutos)"
+                    }
+                },
+                {
+                    "Destinatario",
+                    new[] {
+                        "Recipient",
+                        "Destinataire",
+                        "Empfänger",
+                        "Destinatário"
+                    }
+                },
                 { "Agente", new[] { "Agent", "Agent", "Agent", "Agente" } },
                 { "Idioma", new[] { "Language", "Langue", "Sprache", "Idioma" } },
-                { "Modo oscuro", new[] { "Dark mode", "Mode sombre", "Dunkelmodus", "Modo escuro" } },
-                { "Apagar el agente a las", new[] { "Shut down the agent at", "Éteindre l'agent à", "Agent beenden um", "Desligar o agente às" } },
+                {
+                    "Modo oscuro",
+                    new[] {
+                        "Dark mode",
+                        "Mode sombre",
+                        "Dunkelmodus",
+                        "Modo escuro"
+                    }
+                },
+                {
+                    "Apagar el agente a las",
+                    new[] {
+                        "Shut down the agent at",
+                        "Éteindre l'agent à",
+                        "Agent beenden um",
+                        "Desligar o agente às"
+                    }
+                },
                 { "Guardar", new[] { "Save", "Enregistrer", "Speichern", "Salvar" } },
-                { "Abrir navegadores", new[] { "Open browsers", "Ouvrir les navigateurs", "Browser öffnen", "Abrir navegadores" } },
+                {
+                    "Abrir navegadores",
+                    new[] {
+                        "Open browsers",
+                        "Ouvrir les navigateurs",
+                        "Browser öffnen",
+                        "Abrir navegadores"
+                    }
+                },
                 { "Iniciar", new[] { "Start", "Démarrer", "Starten", "Iniciar" } },
                 { "Detener", new[] { "Stop", "Arrêter", "Stoppen", "Parar" } },
-                { "Valor no válido: {0}.", new[] { "Invalid value: {0}.", "Valeur non valide : {0}.", "Ungültiger Wert: {0}.", "Valor inválido: {0}." } },
-                { "Se está procesando el correo. Espere a que termine.", new[] { "Mail is being processed. Please wait until it finishes.", "Le courrier est en cours de traitement. Attendez la fin.", "E-Mails werden verarbeitet. Bitte warten Sie, bis es fertig ist.", "O correio está a ser processado. Aguarde até terminar." } }
+                {
+                    "Valor no válido: {0}.",
+                    new[] {
+                        "Invalid value: {0}.",
+                        "Valeur non valide : {0}.",
+                        "Ungültiger Wert: {0}.",
+                        "Valor inválido: {0}."
+                    }
+                },
+                {
+                    "Se está procesando el correo. Espere a que termine.",
+                    new[] {
+                        "Mail is being processed. Please wait until it finishes.",
+                        "Le courrier est en cours de traitement. Attendez la fin.",
+                        "E-Mails werden verarbeitet. Bitte warten Sie, bis es fertig ist.",
+                        "O correio está a ser processado. Aguarde até terminar."
+                    }
+                }
             };
 
         private AppConfig appConfig;
@@ -69,19 +157,54 @@ namespace AbridorNavegadores {
             }
 
             Tag = "Abridor de navegadores";
-            ClientSize = new Size(560, 580);
+            ClientSize = new Size(560, 600);
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
 
-            GroupBox browsers = Place(this, new GroupBox { Height = 85 }, "Navegadores", 10, 10, 540);
+            GroupBox browsers = Place(
+                this,
+                new GroupBox { Height = 85 },
+                "Navegadores",
+                10,
+                10,
+                540
+            );
             Place(browsers, new Label(), "URL de Edge", 10, 25, 120);
             edgeUrl = Place(browsers, new TextBox { Text = appConfig.EdgeUrl }, null, 135, 22, 260);
-            openEdge = Place(browsers, new CheckBox { Checked = appConfig.OpenEdge }, "Abrir Edge", 405, 22, 130);
+            openEdge = Place(
+                browsers,
+                new CheckBox { Checked = appConfig.OpenEdge },
+                "Abrir Edge",
+                405,
+                22,
+                130
+            );
             Place(browsers, new Label(), "URL de Chrome", 10, 55, 120);
-            chromeUrl = Place(browsers, new TextBox { Text = appConfig.ChromeUrl }, null, 135, 52, 260);
-            openChrome = Place(browsers, new CheckBox { Checked = appConfig.OpenChrome }, "Abrir Chrome", 405, 52, 130);
+            chromeUrl = Place(
+                browsers,
+                new TextBox { Text = appConfig.ChromeUrl },
+                null,
+                135,
+                52,
+                260
+            );
+            openChrome = Place(
+                browsers,
+                new CheckBox { Checked = appConfig.OpenChrome },
+                "Abrir Chrome",
+                405,
+                52,
+                130
+            );
 
-            GroupBox scheduleBox = Place(this, new GroupBox { Height = 145 }, "Programación", 10, 105, 540);
+            GroupBox scheduleBox = Place(
+                this,
+                new GroupBox { Height = 145 },
+                "Programación",
+                10,
+                105,
+                540
+            );
             Place(scheduleBox, new Label(), "Inicio", 10, 25, 240);
             start = Picker(scheduleBox, 22, schedule.Start, false);
             Place(scheduleBox, new Label(), "Fin", 10, 55, 240);
@@ -89,14 +212,25 @@ namespace AbridorNavegadores {
             Place(scheduleBox, new Label(), "Intervalo del informe (minutos)", 10, 85, 240);
             interval = Place(
                 scheduleBox,
-                new NumericUpDown { Minimum = 1, Maximum = 1440, Value = schedule.ReportEveryMinutes },
+                new NumericUpDown {
+                    Minimum = 1,
+                    Maximum = 1440,
+                    Value = schedule.ReportEveryMinutes
+                },
                 null,
                 255,
                 82,
                 80
             );
             Place(scheduleBox, new Label(), "Destinatario", 10, 115, 240);
-            recipient = Place(scheduleBox, new TextBox { Text = schedule.Recipient }, null, 255, 112, 270);
+            recipient = Place(
+                scheduleBox,
+                new TextBox { Text = schedule.Recipient },
+                null,
+                255,
+                112,
+                270
+            );
 
             GroupBox agentBox = Place(this, new GroupBox { Height = 115 }, "Agente", 10, 260, 540);
             Place(agentBox, new Label(), "Idioma", 10, 25, 240);
@@ -108,9 +242,18 @@ namespace AbridorNavegadores {
                 22,
                 150
             );
-            language.Items.AddRange(new object[] { "Español", "English", "Français", "Deutsch", "Português" });
+            language.Items.AddRange(
+                new object[] { "Español", "English", "Français", "Deutsch", "Português" }
+            );
             language.SelectedIndex = agent.Language;
-            darkMode = Place(agentBox, new CheckBox { Checked = agent.DarkMode }, "Modo oscuro", 10, 52, 240);
+            darkMode = Place(
+                agentBox,
+                new CheckBox { Checked = agent.DarkMode },
+                "Modo oscuro",
+                10,
+                52,
+                240
+            );
             Place(agentBox, new Label(), "Apagar el agente a las", 10, 85, 240);
             shutdownAt = Picker(agentBox, 82, agent.ShutdownAt, true);
 
@@ -129,6 +272,8 @@ namespace AbridorNavegadores {
             language.SelectedIndexChanged += AgentChanged;
             darkMode.CheckedChanged += AgentChanged;
             shutdownAt.ValueChanged += AgentChanged;
+            // Mono's picker raises no ValueChanged when its check box is toggled.
+            shutdownAt.MouseUp += AgentChanged;
 
             Timer shutdownTimer = new Timer { Interval = 1000, Enabled = true };
             shutdownTimer.Tick += delegate {
@@ -195,8 +340,11 @@ namespace AbridorNavegadores {
             if (key != null) {
                 control.Text = T(key);
             }
-            control.BackColor = agent.DarkMode ? Color.FromArgb(32, 32, 32) : Color.Empty;
-            control.ForeColor = agent.DarkMode ? Color.Gainsboro : Color.Empty;
+            // A date picker keeps its own colours, so its text stays readable.
+            if (!(control is DateTimePicker)) {
+                control.BackColor = agent.DarkMode ? Color.FromArgb(32, 32, 32) : Color.Empty;
+                control.ForeColor = agent.DarkMode ? Color.Gainsboro : Color.Empty;
+            }
             foreach (Control child in control.Controls) {
                 Apply(child);
             }
@@ -211,7 +359,7 @@ namespace AbridorNavegadores {
         }
 
         private void AddStatus(string line) {
-            statusList.Items.Add(line);
+            statusList.TopIndex = statusList.Items.Add(line);
             ActivityLog.Write(line);
         }
 
@@ -272,7 +420,9 @@ namespace AbridorNavegadores {
                 AddStatus(BrowserLauncher.Launch("Edge", BrowserFinder.FindEdge(), edgeUrl.Text));
             }
             if (openChrome.Checked) {
-                AddStatus(BrowserLauncher.Launch("Chrome", BrowserFinder.FindChrome(), chromeUrl.Text));
+                AddStatus(
+                    BrowserLauncher.Launch("Chrome", BrowserFinder.FindChrome(), chromeUrl.Text)
+                );
             }
         }
 

@@ -50,7 +50,9 @@ namespace AbridorNavegadores {
                     }
                 }
                 text.AppendLine();
-                text.AppendLine("Cuenta: " + account.DisplayName + " <" + account.SmtpAddress + ">");
+                text.AppendLine(
+                    "Cuenta: " + account.DisplayName + " <" + account.SmtpAddress + ">"
+                );
                 text.AppendLine("Mensajes recibidos: " + count);
                 text.Append(messages);
             }

@@ -49,7 +49,7 @@ namespace OfficeStandIn {
             }
         }
 
-        // The default folder is the first account's; with no account there is none, and this throws.
+        // The default folder is the first account's; with no account there is none and this throws.
         public OutlookAccount GetDefaultFolder(int folder) {
             return Accounts.First();
         }

@@ -64,7 +64,10 @@ namespace AbridorNavegadores.Tests {
                     form.statusList.Items.Cast<string>()
                 );
             }
-            MainFormTests.WaitFor(() => File.Exists(Log) && File.ReadAllLines(Log).Length == 2, 10);
+            MainFormTests.WaitFor(
+                () => File.Exists(Log) && File.ReadAllLines(Log).Length == 2,
+                10
+            );
             Assert.Contains("--new-window https://edge.example.com/abrir", File.ReadAllLines(Log));
             Assert.Contains("--new-window https://chrome.example.com/abrir", File.ReadAllLines(Log));
             Assert.Contains("Chrome: abierto correctamente.", File.ReadAllText(ActivityLog.FilePath));
@@ -86,8 +89,16 @@ namespace AbridorNavegadores.Tests {
             Assert.Contains(lines, line => line.StartsWith("Enviando"));
             string sessions = Path.Combine(AppConfig.ConfigDirectory, "Sesiones");
             string[] log = File.ReadAllLines(Log);
-            Assert.Contains("--new-window --user-data-dir=" + Path.Combine(sessions, "Edge") + " https://edge.example.com/run", log);
-            Assert.Contains("--new-window --user-data-dir=" + Path.Combine(sessions, "Chrome") + " https://chrome.example.com/run", log);
+            Assert.Contains(
+                "--new-window --user-data-dir=" + Path.Combine(sessions, "Edge") +
+                " https://edge.example.com/run",
+                log
+            );
+            Assert.Contains(
+                "--new-window --user-data-dir=" + Path.Combine(sessions, "Chrome") +
+                " https://chrome.example.com/run",
+                log
+            );
             Assert.Empty(StandInsWith("example.com/run"));
         }
     }

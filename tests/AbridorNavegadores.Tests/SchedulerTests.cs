@@ -7,6 +7,9 @@ using Xunit;
 
 namespace AbridorNavegadores.Tests {
     public class SchedulerTests {
+        private static readonly AppConfig NoBrowsers =
+            new AppConfig("https://a.example.com", "https://b.example.com", false, false);
+
         /// <summary>
         /// A mailbox for the Outlook stand-in, with one folder per account address.
         /// </summary>
@@ -22,7 +25,11 @@ namespace AbridorNavegadores.Tests {
         private static void Message(string mailbox, string account, string subject, DateTime date) {
             File.WriteAllLines(
                 Path.Combine(mailbox, account, subject + ".txt"),
-                new[] { "From: cliente@example.com", "Subject: " + subject, "Date: " + date.ToString("o") }
+                new[] {
+                    "From: cliente@example.com",
+                    "Subject: " + subject,
+                    "Date: " + date.ToString("o")
+                }
             );
         }
 
@@ -35,7 +42,12 @@ namespace AbridorNavegadores.Tests {
             ManualResetEvent finished = new ManualResetEvent(false);
             SchedulerController run = new SchedulerController(
                 browsers,
-                new ScheduleConfig(DateTime.Now.AddSeconds(1), DateTime.Now.AddSeconds(seconds), 60, "jefe@example.com"),
+                new ScheduleConfig(
+                    DateTime.Now.AddSeconds(1),
+                    DateTime.Now.AddSeconds(seconds),
+                    60,
+                    "jefe@example.com"
+                ),
                 line => { lock (lines) lines.Add(line); },
                 () => finished.Set()
             );
@@ -61,7 +73,7 @@ namespace AbridorNavegadores.Tests {
             Message(mailbox, "luis@example.com", "Antiguo de Luis", start.AddDays(-1));
             Message(mailbox, "luis@example.com", "Nuevo de Luis", start.AddMinutes(2));
 
-            List<string> lines = Run(new AppConfig("https://a.example.com", "https://b.example.com", false, false), 3, null);
+            List<string> lines = Run(NoBrowsers, 3, null);
 
             Assert.Equal(
                 new[] {
@@ -70,17 +82,26 @@ namespace AbridorNavegadores.Tests {
                 },
                 lines.Select(line => string.Join(" ", line.Split(' ').Take(2))).Distinct()
             );
-            Assert.Contains("Enviando el informe final a jefe@example.com desde la cuenta predeterminada...", lines);
-            string report = lines.First(line => line.StartsWith("Informe actualizado: ")).Substring(21);
+            Assert.Contains(
+                "Enviando el informe final a jefe@example.com desde la cuenta predeterminada...",
+                lines
+            );
+            string report = lines.First(line => line.StartsWith("Informe actualizado: "))
+                .Substring(21);
             Assert.StartsWith(Path.Combine(AppConfig.ConfigDirectory, "Informes", "Informe_"), report);
             string text = File.ReadAllText(report);
             Assert.Contains("Cuenta: ana@example.com <ana@example.com>", text);
             Assert.Contains("cliente@example.com | Nuevo de Ana", text);
             Assert.Contains("Nuevo de Luis", text);
             Assert.DoesNotContain("Antiguo", text);
-            Assert.Equal(2, text.Split('\n').Count(line => line.Trim() == "Mensajes recibidos: 1"));
+            Assert.Equal(
+                2,
+                text.Split('\n').Count(line => line.Trim() == "Mensajes recibidos: 1")
+            );
 
-            string sent = File.ReadAllText(Directory.GetFiles(Path.Combine(mailbox, "Enviados")).Single());
+            string sent = File.ReadAllText(
+                Directory.GetFiles(Path.Combine(mailbox, "Enviados")).Single()
+            );
             Assert.Contains("To: jefe@example.com", sent);
             Assert.Contains("Attachment: " + report, sent);
         }
@@ -89,7 +110,7 @@ namespace AbridorNavegadores.Tests {
         public void AFailureInTheMailPartEndsTheRunWithAnErrorAndFinishes() {
             // With no account, Outlook has no inbox to show.
             Mailbox();
-            List<string> lines = Run(new AppConfig("https://a.example.com", "https://b.example.com", false, false), 3, null);
+            List<string> lines = Run(NoBrowsers, 3, null);
             Assert.StartsWith("Error: ", lines.Last());
             Assert.DoesNotContain(lines, line => line.StartsWith("Informe"));
         }
