@@ -88,16 +88,20 @@ namespace AbridorNavegadores {
                                      "OpenEdge",
                                      StringComparison.OrdinalIgnoreCase
                                  )) {
-                            // TryParse writes false to the out variable when it fails, so an
-                            // unparsable OpenEdge value turns the browser off rather than keeping
-                            // true.
-                            bool.TryParse(value, out openEdge);
+                            bool parsed;
+                            // An unparsable value keeps the default true.
+                            if (bool.TryParse(value, out parsed)) {
+                                openEdge = parsed;
+                            }
                         }
                         else if (key.Equals(
                                      "OpenChrome",
                                      StringComparison.OrdinalIgnoreCase
                                  )) {
-                            bool.TryParse(value, out openChrome);
+                            bool parsed;
+                            if (bool.TryParse(value, out parsed)) {
+                                openChrome = parsed;
+                            }
                         }
                         else if (key.Equals(
                                      "Recipient",
@@ -191,7 +195,7 @@ namespace AbridorNavegadores {
                 return false;
             }
 
-            normalized = uri.AbsoluteUri.TrimEnd('/');
+            normalized = uri.AbsoluteUri;
             if (uri.AbsolutePath == "/" &&
                 string.IsNullOrEmpty(uri.Query) &&
                 string.IsNullOrEmpty(uri.Fragment)) {

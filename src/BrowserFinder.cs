@@ -145,7 +145,11 @@ namespace AbridorNavegadores {
                             "\"",
                         UseShellExecute = true
                     };
-                System.Diagnostics.Process.Start(startInfo);
+                System.Diagnostics.Process process =
+                    System.Diagnostics.Process.Start(startInfo);
+                if (process != null) {
+                    process.Dispose();
+                }
                 return displayName + ": abierto correctamente.";
             }
             catch (Exception exception) {

@@ -127,6 +127,8 @@ namespace AbridorNavegadores {
         private readonly Action finished;
         private readonly System.Threading.ManualResetEvent stop =
             new System.Threading.ManualResetEvent(false);
+        private readonly object opening = new object();
+        private volatile bool sendFinalReport;
         private System.Threading.Thread worker;
         private ManagedBrowsers browsers;
         private OutlookReporter outlook;
@@ -157,13 +159,16 @@ namespace AbridorNavegadores {
 
         /// <summary>
         /// Signals the worker to stop. When no final report is wanted, the browsers and Outlook are
-        /// also closed here, from the caller's thread.
+        /// also closed here, from the caller's thread, once the worker has finished opening them.
         /// </summary>
         public void Stop(bool sendFinalReport) {
+            this.sendFinalReport = sendFinalReport;
             stop.Set();
             if (!sendFinalReport) {
-                try { if (browsers != null) browsers.CloseAll(); } catch { }
-                try { if (outlook != null) outlook.Close(); } catch { }
+                lock (opening) {
+                    try { if (browsers != null) browsers.CloseAll(); } catch { }
+                    try { if (outlook != null) outlook.Close(); } catch { }
+                }
             }
         }
 
@@ -178,16 +183,18 @@ namespace AbridorNavegadores {
                     }
                 }
 
-                browsers = new ManagedBrowsers();
-                status("Abriendo navegadores y Outlook...");
-                browsers.Open(browserConfig);
-                outlook = new OutlookReporter(schedule.Start);
-                IsProcessingMail = true;
-                try {
-                    outlook.OpenAndRefresh();
-                }
-                finally {
-                    IsProcessingMail = false;
+                lock (opening) {
+                    browsers = new ManagedBrowsers();
+                    status("Abriendo navegadores y Outlook...");
+                    browsers.Open(browserConfig);
+                    outlook = new OutlookReporter(schedule.Start);
+                    IsProcessingMail = true;
+                    try {
+                        outlook.OpenAndRefresh();
+                    }
+                    finally {
+                        IsProcessingMail = false;
+                    }
                 }
 
                 // The first report is made on the first loop tick and later ones every
@@ -214,10 +221,13 @@ namespace AbridorNavegadores {
                     }
                 }
 
-                // A stop from the user ends the run here, so the final report goes out only when
-                // End is reached.
+                // A stop from the user ends the run here, unless it asked for the final report; then
+                // the run ends as at End.
                 if (stop.WaitOne(0)) {
-                    return;
+                    if (!sendFinalReport) {
+                        return;
+                    }
+                    stop.Reset();
                 }
 
                 status("Hora de finalizacion alcanzada. Cerrando navegadores...");
@@ -234,8 +244,9 @@ namespace AbridorNavegadores {
                 }
                 status("Informe enviado. Outlook se cerrara dentro de 30 segundos.");
                 // Outlook is given 30 seconds after sending before it closes. A stop during that
-                // wait skips this Close.
-                if (!stop.WaitOne(30000)) {
+                // wait skips this Close, unless it asked for the final report (Stop then closes
+                // nothing).
+                if (!stop.WaitOne(30000) || sendFinalReport) {
                     outlook.Close();
                 }
                 status("Proceso finalizado. Navegadores y Outlook cerrados.");

@@ -35,9 +35,15 @@ namespace AbridorNavegadores.Tests {
 
         /// <summary>
         /// Starts a run from a second from now to `seconds` from now, as the window does, and
-        /// returns its status lines once `until` is seen (then the run is stopped) or it finished.
+        /// returns its status lines once `until` is seen (then the run is stopped, with or without
+        /// the final report) or it finished.
         /// </summary>
-        internal static List<string> Run(AppConfig browsers, int seconds, string until) {
+        internal static List<string> Run(
+            AppConfig browsers,
+            int seconds,
+            string until,
+            bool finalReport = false
+        ) {
             List<string> lines = new List<string>();
             ManualResetEvent finished = new ManualResetEvent(false);
             SchedulerController run = new SchedulerController(
@@ -54,10 +60,12 @@ namespace AbridorNavegadores.Tests {
             run.Start();
             DateTime limit = DateTime.Now.AddSeconds(90);
             while (!finished.WaitOne(200) && DateTime.Now < limit) {
+                bool seen;
                 lock (lines) {
-                    if (until != null && lines.Any(line => line.StartsWith(until))) {
-                        run.Stop(false);
-                    }
+                    seen = until != null && lines.Any(line => line.StartsWith(until));
+                }
+                if (seen) {
+                    run.Stop(finalReport);
                 }
             }
             Assert.True(finished.WaitOne(0));
@@ -104,6 +112,14 @@ namespace AbridorNavegadores.Tests {
             );
             Assert.Contains("To: jefe@example.com", sent);
             Assert.Contains("Attachment: " + report, sent);
+        }
+
+        [Fact]
+        public void AStopThatAsksForTheFinalReportSendsItAndEndsTheRun() {
+            string mailbox = Mailbox("ana@example.com");
+            List<string> lines = Run(NoBrowsers, 600, "Informe actualizado", true);
+            Assert.Single(Directory.GetFiles(Path.Combine(mailbox, "Enviados")));
+            Assert.Equal("Proceso finalizado. Navegadores y Outlook cerrados.", lines.Last());
         }
 
         [Fact]
